@@ -51,8 +51,7 @@ namespace Bravevia.Astra
 
                     Assembly asm = Assembly.GetExecutingAssembly();
                     Stream zipStream = null;
-                    string[] names = asm.GetManifestResourceNames();
-                    foreach (string n in names)
+                    foreach (string n in asm.GetManifestResourceNames())
                     {
                         if (n.Equals("payload.zip", StringComparison.OrdinalIgnoreCase) ||
                             n.EndsWith(".payload.zip", StringComparison.OrdinalIgnoreCase) ||
