@@ -24,7 +24,7 @@ namespace Bravevia.Astra
         private const string APP_VERSION = "0.3.0";
         private const string APP_FOLDER = "Astra";
         private const string EXE_NAME = "Astra.exe";
-        private const string MARKER_FILE = "version-0.3.0.marker";
+        private const string MARKER_FILE = "version-" + APP_VERSION + ".marker";
 
         [STAThread]
         private static int Main(string[] args)
